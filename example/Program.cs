@@ -27,10 +27,11 @@ public static class Program
 	}
 
 	/// <summary>The game creates each Mod with its content pack, then runs the startup static constructors.</summary>
-	public static void Start()
+	public static PIDATMod Start()
 	{
-		new PIDATMod(new ModContentPack());
+		var mod = new PIDATMod(new ModContentPack());
 		RuntimeHelpers.RunClassConstructor(typeof(PIDAutoThrottle).TypeHandle);
+		return mod;
 	}
 
 	/// <summary>A core of 1000 W with one turbine of 600 W on both its nets and 800 W of cooling: an effective cap of 0.6.</summary>

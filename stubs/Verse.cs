@@ -2,6 +2,9 @@
 // buildings, and the immediate-mode widgets, which draw nothing.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Xml.Linq;
 using RimWorld;
 using UnityEngine;
 
@@ -11,17 +14,30 @@ namespace Verse
 
 	public abstract class Mod
 	{
+		/// <summary>The folder of the settings files; the caller may set it.</summary>
+		public static string SettingsFolder = Environment.CurrentDirectory;
+
 		ModSettings modSettings;
 
 		public Mod(ModContentPack content) { }
 
-		public T GetSettings<T>() where T : ModSettings, new() => (T)(modSettings ??= new T());
+		string SettingsFile => Path.Combine(SettingsFolder, "Mod_" + GetType().Name + ".xml");
+
+		public T GetSettings<T>() where T : ModSettings, new()
+		{
+			if (modSettings == null)
+			{
+				modSettings = new T();
+				if (File.Exists(SettingsFile)) Scribe.Load(SettingsFile, modSettings.ExposeData);
+			}
+			return (T)modSettings;
+		}
 
 		public virtual void DoSettingsWindowContents(Rect inRect) { }
 
 		public virtual string SettingsCategory() => "";
 
-		public virtual void WriteSettings() { }
+		public virtual void WriteSettings() => Scribe.Save(SettingsFile, modSettings.ExposeData);
 	}
 
 	public abstract class ModSettings
@@ -29,16 +45,60 @@ namespace Verse
 		public virtual void ExposeData() { }
 	}
 
+	public enum LoadSaveMode { Inactive, Saving, LoadingVars }
+
+	/// <summary>Saves the values that an ExposeData looks up to an XML file, and loads them back.</summary>
+	public static class Scribe
+	{
+		public static LoadSaveMode mode;
+
+		internal static XElement node;
+
+		public static void Save(string path, Action exposeData)
+		{
+			mode = LoadSaveMode.Saving;
+			node = new XElement("saved");
+			exposeData();
+			node.Save(path);
+			mode = LoadSaveMode.Inactive;
+		}
+
+		public static void Load(string path, Action exposeData)
+		{
+			mode = LoadSaveMode.LoadingVars;
+			node = XElement.Load(path);
+			exposeData();
+			mode = LoadSaveMode.Inactive;
+		}
+	}
+
 	public static class Scribe_Values
 	{
-		public static void Look<T>(ref T value, string label, T defaultValue = default) { }
+		public static void Look<T>(ref T value, string label, T defaultValue = default)
+		{
+			if (Scribe.mode == LoadSaveMode.Saving)
+				Scribe.node.Add(new XElement(label, Convert.ToString(value, CultureInfo.InvariantCulture)));
+			else if (Scribe.mode == LoadSaveMode.LoadingVars)
+				value = Scribe.node.Element(label) is XElement e ? (T)Convert.ChangeType(e.Value, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+		}
 	}
 
 	public class Listing_Standard
 	{
+		/// <summary>The text that a person types into each numeric field, by the field's label.</summary>
+		public static readonly Dictionary<string, string> Typed = new();
+
 		public void Begin(Rect rect) { }
 
-		public void TextFieldNumericLabeled(string label, ref float val, ref string buffer, float min, float max) { }
+		public void TextFieldNumericLabeled(string label, ref float val, ref string buffer, float min, float max)
+		{
+			if (Typed.TryGetValue(label, out string text))
+			{
+				buffer = text;
+				if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float typed)) val = Math.Max(min, Math.Min(max, typed));
+			}
+			Widgets.Label(default, label + (string.IsNullOrEmpty(buffer) ? val.ToString(CultureInfo.InvariantCulture) : buffer));
+		}
 
 		public void End() { }
 	}
@@ -88,7 +148,10 @@ namespace Verse
 	{
 		public static void DrawMenuSection(Rect rect) { }
 
-		public static void Label(Rect rect, string label) { }
+		/// <summary>Every label drawn, oldest first.</summary>
+		public static readonly List<string> Drawn = new();
+
+		public static void Label(Rect rect, string label) => Drawn.Add(label);
 
 		public static void DrawTextureFitted(Rect outerRect, Texture2D tex, float scale) { }
 

@@ -1,20 +1,42 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Rimatomics;
 using RimatomicsPIDAT;
 using Verse;
 using Xunit;
 
-/// <summary>The mod keeps static state, so every test class shares this one collection.</summary>
-[Collection("mod")]
-public class ReactorTests
+/// <summary>
+/// Starts the mod as the game does, with a new settings folder and no input. The mod keeps static
+/// state, so every test class that uses it is in the one collection "mod".
+/// </summary>
+public abstract class ModTest
 {
-	public ReactorTests()
+	protected readonly PIDATMod mod;
+
+	protected ModTest()
 	{
-		Program.Start();
+		Mod.SettingsFolder = Directory.CreateTempSubdirectory().FullName;
+		mod = Program.Start();
 		Messages.Received.Clear();
+		Listing_Standard.Typed.Clear();
+		Widgets.Drawn.Clear();
 	}
 
+	protected static string SaveFile => Path.Combine(Mod.SettingsFolder, "save.xml");
+
+	/// <summary>Saves the reactor control as the game saves it and reads back what was written.</summary>
+	protected static XElement Saved(ReactorControl rc)
+	{
+		Scribe.Save(SaveFile, rc.ExposeData);
+		return XElement.Load(SaveFile);
+	}
+}
+
+[Collection("mod")]
+public class ReactorTests : ModTest
+{
 	[Fact]
 	public void EngageNeedsAWorkingBattery()
 	{
