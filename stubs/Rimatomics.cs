@@ -88,7 +88,9 @@ namespace Rimatomics
 
 	public static class DubUtils
 	{
-		public static float VerticalSlider(Rect rect, float value, float topValue, float bottomValue, float roundTo) => value;
+		/// <summary>The value under a drag inside the rect, from topValue at its top to bottomValue at its bottom.</summary>
+		public static float VerticalSlider(Rect rect, float value, float topValue, float bottomValue, float roundTo) =>
+			rect.Contains(Input.Drag) ? topValue + (bottomValue - topValue) * (Input.Drag.Value.y - rect.y) / rect.height : value;
 	}
 
 	public class Dialog_ReactorConsole
@@ -98,6 +100,14 @@ namespace Rimatomics
 		public reactorCore reactor;
 
 		StringBuilder sb = new();
+
+		public Dialog_ReactorConsole(ReactorControl rc)
+		{
+			this.rc = rc;
+			reactor = rc.CoreLink;
+		}
+
+		public void DoWindowContents(Rect inRect) => DrawRods(inRect);
 
 		void DrawRods(Rect rect) { }
 	}

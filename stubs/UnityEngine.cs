@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine, the game engine: plain values, draw calls that draw nothing, and the
-// mouse buttons that a caller releases.
+// mouse input that a caller places.
 using System;
 
 namespace UnityEngine
@@ -16,6 +16,8 @@ namespace UnityEngine
 		public float xMax => x + width;
 
 		public float yMax => y + height;
+
+		internal bool Contains((float x, float y)? p) => p is var (px, py) && px >= x && px < xMax && py >= y && py < yMax;
 	}
 
 	public struct Color
@@ -53,6 +55,9 @@ namespace UnityEngine
 
 	public static class Input
 	{
+		/// <summary>Where the caller placed a click and a held drag, in the drawn panel's coordinates.</summary>
+		public static (float x, float y)? Click, Drag;
+
 		/// <summary>The mouse buttons that the caller released.</summary>
 		public static readonly bool[] ButtonUp = new bool[2];
 

@@ -157,7 +157,7 @@ namespace Verse
 
 		public static void DrawHighlightIfMouseover(Rect rect) { }
 
-		public static bool ButtonInvisible(Rect butRect) => false;
+		public static bool ButtonInvisible(Rect butRect) => butRect.Contains(Input.Click);
 
 		public static void DrawBoxSolid(Rect rect, Color color) { }
 
