@@ -71,12 +71,12 @@ namespace RimatomicsPIDAT
 
 		public override void ExposeData()
 		{
-			// If a key is missing from the settings file, the field loads as 0, not as the initial
-			// value declared above.
-			Scribe_Values.Look(ref batterySetpoint, "batterySetpoint", 0f);
-			Scribe_Values.Look(ref pidGainP, "pidGainP", 0f);
-			Scribe_Values.Look(ref pidGainI, "pidGainI", 0f);
-			Scribe_Values.Look(ref pidGainD, "pidGainD", 0f);
+			// If a key is missing from the settings file, the field loads as the initial value
+			// declared above.
+			Scribe_Values.Look(ref batterySetpoint, "batterySetpoint", 0.75f);
+			Scribe_Values.Look(ref pidGainP, "pidGainP", 2f);
+			Scribe_Values.Look(ref pidGainI, "pidGainI", 0.00004f);
+			Scribe_Values.Look(ref pidGainD, "pidGainD", 250f);
 			base.ExposeData();
 		}
 	}

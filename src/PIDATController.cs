@@ -83,8 +83,8 @@ namespace RimatomicsPIDAT
 					if(batteryCount > 0) {
 						Messages.Message("PID-AT ENABLED for reactor " + greekAlpha.alphas[__instance.GreekID], MessageTypeDefOf.NeutralEvent);
 						CheckForRC(__instance);
-						// Reset clears only errorSum. lastError is kept, so the first derivative
-						// term after engaging uses the error from before.
+						// Reset clears errorSum and lastError, so the first tick after engaging
+						// has no derivative term.
 						rcDict[__instance].Reset();
 						__instance.AutoThrottle = true;
 					}
@@ -115,6 +115,13 @@ namespace RimatomicsPIDAT
             // Runs before the null check; CheckForRC ignores null.
             CheckForRC(__instance);
 			if(__instance == null || !__instance.AutoThrottle) return;
+
+			// Make sure we have a valid reactor core before reading it
+			if(__instance.CoreLink == null) {
+				Messages.Message("PID-AT DISABLED for reactor " + greekAlpha.alphas[__instance.GreekID] + " - invalid reactor core link", MessageTypeDefOf.NegativeEvent);
+				__instance.AutoThrottle = false;
+				return;
+			}
 
 			// Check for overheat
 			if(__instance.CoreLink.IsOverheating) {
@@ -494,15 +501,16 @@ namespace RimatomicsPIDAT
             }
             // Measured per call. With the default D of 250, a 0.001 drop in charge between ticks
             // adds 0.25 to the output.
-            dError = error - lastError;
+            dError = double.IsNaN(lastError) ? 0 : error - lastError;
             lastError = error;
             return kP * error + kI * errorSum + kD * dError;
         }
 
         public void Reset()
         {
-            // Only the integral is cleared; lastError and dError remain.
+            // The next Compute has no previous error, so its derivative term is 0.
             errorSum = 0;
+            lastError = double.NaN;
         }
     }
 }

@@ -73,9 +73,10 @@ public class ReactorTests : ModTest
 		rc.PowerComp.PowerNet.batteryComps[2].parent.brokenDown = true;
 		rc.EngageAutoThrottle();
 		rc.Tick();
-		Assert.Equal(0.6f, rc.CoreLink.TargetControlRodTo);	// 2 * 0.05 + 250 * 0.05 is over the effective cap
+		Assert.Equal(2 * 0.05 + 0.00004 * 0.05, rc.CoreLink.TargetControlRodTo, 5);	// no derivative term on the first tick
+		rc.PowerComp.PowerNet.batteryComps.ForEach(b => b.storedEnergy = 200f);
 		rc.Tick();
-		Assert.Equal(2 * 0.05 + 0.00004 * 0.1, rc.CoreLink.TargetControlRodTo, 5);
+		Assert.Equal(0.6f, rc.CoreLink.TargetControlRodTo);	// 2 * 0.55 + 250 * 0.5 is over the effective cap
 		rc.PowerComp.PowerNet.batteryComps.ForEach(b => b.storedEnergy = 800f);
 		rc.Tick();
 		Assert.Equal(0.001f, rc.CoreLink.TargetControlRodTo);	// a falling error drives the output below 0
@@ -107,7 +108,7 @@ public class ReactorTests : ModTest
 	}
 
 	[Fact]
-	public void TickDisengagesWhenEveryBatteryIsBrokenDown()
+	public void TickDisengagesWithoutAWorkingBatteryOrACore()
 	{
 		ReactorControl rc = Program.Build(0.5f);
 		rc.EngageAutoThrottle();
@@ -115,6 +116,13 @@ public class ReactorTests : ModTest
 		rc.Tick();
 		Assert.Equal("PID-AT DISABLED for reactor Alpha - no valid batteries on grid", Messages.Received.Last());
 		Assert.True(rc.CoreLink.IsShutdown);
+		Assert.False(rc.AutoThrottle);
+
+		rc = Program.Build(0.5f);
+		rc.EngageAutoThrottle();
+		rc.CoreLink = null;
+		rc.Tick();
+		Assert.Equal("PID-AT DISABLED for reactor Alpha - invalid reactor core link", Messages.Received.Last());
 		Assert.False(rc.AutoThrottle);
 	}
 }
@@ -140,12 +148,12 @@ public class PIDControllerTests
 	}
 
 	[Fact]
-	public void ResetAndNewGainsClearOnlyTheErrorSum()
+	public void ResetAndNewGainsClearTheErrorSum()
 	{
 		var pid = new PIDController(0, 1, 1) { Setpoint = 0.75 };
 		pid.Compute(0.70);
 		pid.Reset();
-		Assert.Equal(0.05, pid.Compute(0.70), 9);	// the sum starts again, lastError stays so dError is 0
+		Assert.Equal(0.05, pid.Compute(0.70), 9);	// the sum starts again and dError is 0
 		pid.Derivative = 1;
 		pid.Proportional = 0;
 		Assert.Equal(0.10, pid.Compute(0.70), 9);

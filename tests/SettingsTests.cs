@@ -24,7 +24,7 @@ public class SettingsTests : ModTest
 
 		File.WriteAllText(Directory.GetFiles(Mod.SettingsFolder).Single(), "<saved><pidGainP>3</pidGainP></saved>");
 		Program.Start();
-		Assert.Equal(new[] { 0f, 3f, 0f, 0f }, Values());
+		Assert.Equal(new[] { 0.75f, 3f, 0.00004f, 250f }, Values());
 	}
 
 	[Fact]
