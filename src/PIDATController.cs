@@ -44,7 +44,7 @@ namespace RimatomicsPIDAT
 		{
 			Log.Message($"Rimatomics PID-AT {Assembly.GetExecutingAssembly().GetName().Version}");
 
-			HarmonyLib.Harmony harmony = new HarmonyLib.Harmony("com.PIDAutoThrottle");
+			Harmony harmony = new Harmony("com.PIDAutoThrottle");
 
 			MethodInfo engageMethod = AccessTools.Method(typeof(ReactorControl), nameof(ReactorControl.EngageAutoThrottle), null, null);
 			MethodInfo disengageMethod = AccessTools.Method(typeof(ReactorControl), nameof(ReactorControl.DisengageAutoThrottle), null, null);
@@ -77,7 +77,7 @@ namespace RimatomicsPIDAT
 					batteryCount = 0;
 					foreach (CompPowerBattery pcb in __instance.PowerComp.PowerNet.batteryComps)
 					{
-						if (((Thing)pcb.parent).IsBrokenDown()) continue;
+						if (pcb.parent.IsBrokenDown()) continue;
 						batteryCount++;
 					}
 					if(batteryCount > 0) {
@@ -178,12 +178,12 @@ namespace RimatomicsPIDAT
 			// Max effective cap is proportional to turbine generation cap, cooling cap, or 1, whichever is smallest
 			rcDict[__instance].effectiveCap = Math.Min(Math.Min(rcDict[__instance].turbineCap / __instance.CoreLink.MaxPowerPossible, rcDict[__instance].coolingCap / __instance.CoreLink.MaxPowerPossible), 1);
 
-			PowerNet pwrNet = ((Building)__instance).PowerComp.PowerNet;
+			PowerNet pwrNet = __instance.PowerComp.PowerNet;
 			lock(pwrNet) {
 				// Cleared before summing so the average covers only this tick.
 				rcDict[__instance].batPct = 0;
 				// Integrity check to see if there are any valid batteries on the net
-				if(((Building)__instance).PowerComp.PowerNet.batteryComps == null || ((Building)__instance).PowerComp.PowerNet.batteryComps.Count == 0) {
+				if(__instance.PowerComp.PowerNet.batteryComps == null || __instance.PowerComp.PowerNet.batteryComps.Count == 0) {
 					Messages.Message("PID-AT: SCRAMMING reactor " + greekAlpha.alphas[__instance.GreekID] + " - no battery capacity", MessageTypeDefOf.NegativeEvent);
 					__instance.CoreLink.IsShutdown = true;
 					__instance.AutoThrottle = false;
@@ -193,9 +193,9 @@ namespace RimatomicsPIDAT
 
 				// Iterate through all batteries on the grid and add up their charge pct
 				batteryCount = 0;
-				foreach (CompPowerBattery compPowerBattery in ((Building)__instance).PowerComp.PowerNet.batteryComps)
+				foreach (CompPowerBattery compPowerBattery in __instance.PowerComp.PowerNet.batteryComps)
 				{
-					if (((Thing)compPowerBattery.parent).IsBrokenDown()) continue;
+					if (compPowerBattery.parent.IsBrokenDown()) continue;
 					rcDict[__instance].batPct += compPowerBattery.StoredEnergyPct;
 					batteryCount++;
 				}
@@ -257,7 +257,7 @@ namespace RimatomicsPIDAT
 			try {
 				isMpActive = MP.IsInMultiplayer;
 			}
-			catch(Exception ex) {
+			catch(Exception) {
 				Widgets.Label(rect, "Your current version of Multiplayer by Oldmaker is out of date and is incompatible with the new Multiplayer API, you must remove the mod or update to the latest version of Multiplayer by Newkeeper for the UI to work, it can be found on steam and github");
 				return false;
 			}
@@ -347,7 +347,7 @@ namespace RimatomicsPIDAT
 			nudgeRect = nudgeRect.CenteredOnYIn(rect2);
 			oldval = __instance.reactor.nudgeVal;
             __instance.reactor.nudgeVal = DubUtils.VerticalSlider(nudgeRect, __instance.reactor.nudgeVal, 0.0001f, -0.0001f, -1f);
-			if (__instance.rc.AutoThrottle && oldval != __instance.reactor.nudgeVal && __instance.rc.AutoThrottle) {
+			if (__instance.rc.AutoThrottle && oldval != __instance.reactor.nudgeVal) {
 				__instance.rc.DisengageAutoThrottle();
 			}
 
@@ -371,7 +371,7 @@ namespace RimatomicsPIDAT
 				// Ticks at 0 and 5 are skipped because the 100% and 50% labels sit there.
 				if (i != 0 && i != 5)
 				{
-					Widgets.DrawLineHorizontal(rect2.xMax + 5f, rect2.y + num2 * (float)i, 6f);
+					Widgets.DrawLineHorizontal(rect2.xMax + 5f, rect2.y + num2 * i, 6f);
 				}
 			}
 
