@@ -18,13 +18,13 @@ namespace RimatomicsPIDAT
 
 		public override void DoSettingsWindowContents(Rect inRect)
 		{
-			Listing_Standard listing_Standard = new Listing_Standard();
-			listing_Standard.Begin(inRect);
-			listing_Standard.TextFieldNumericLabeled("Battery level setpoint: ", ref settings.batterySetpoint, ref settings.batterySetpointBuffer, 0f, 1E+09f);
-			listing_Standard.TextFieldNumericLabeled("Proportional gain: ", ref settings.pidGainP, ref settings.pidGainPBuffer, 0f, 1E+09f);
-			listing_Standard.TextFieldNumericLabeled("Integral gain: ", ref settings.pidGainI, ref settings.pidGainIBuffer, 0f, 1E+09f);
-			listing_Standard.TextFieldNumericLabeled("Derivative gain: ", ref settings.pidGainD, ref settings.pidGainDBuffer, 0f, 1E+09f);
-			listing_Standard.End();
+			Listing_Standard listing = new Listing_Standard();
+			listing.Begin(inRect);
+			listing.TextFieldNumericLabeled("Battery level setpoint: ", ref settings.batterySetpoint, ref settings.batterySetpointBuffer, 0f, 1E+09f);
+			listing.TextFieldNumericLabeled("Proportional gain: ", ref settings.pidGainP, ref settings.pidGainPBuffer, 0f, 1E+09f);
+			listing.TextFieldNumericLabeled("Integral gain: ", ref settings.pidGainI, ref settings.pidGainIBuffer, 0f, 1E+09f);
+			listing.TextFieldNumericLabeled("Derivative gain: ", ref settings.pidGainD, ref settings.pidGainDBuffer, 0f, 1E+09f);
+			listing.End();
 			base.DoSettingsWindowContents(inRect);
 		}
 

@@ -275,8 +275,8 @@ namespace RimatomicsPIDAT
             Text.Anchor = TextAnchor.LowerCenter;
             Text.Font = GameFont.Small;
             Widgets.Label(position.ContractedBy(60f), __instance.reactor.postReturnTemp.ToStringTemperature("F0"));
-            float num = GenMath.LerpDoubleClamped(0f, 1f, 0f, 0.4f, __instance.reactor.RealControlRodPosition);
-            position.y -= position.height * num;
+            float rodOffset = GenMath.LerpDoubleClamped(0f, 1f, 0f, 0.4f, __instance.reactor.RealControlRodPosition);
+            position.y -= position.height * rodOffset;
             Widgets.DrawTextureFitted(position, GraphicsCache.controlRods, 1f);
             Text.Font = GameFont.Tiny;
 
@@ -286,7 +286,7 @@ namespace RimatomicsPIDAT
             position.height = 20f;
             Widgets.DrawMenuSection(position);
             Widgets.Label(position, __instance.reactor.TargetControlRodTo.ToStringPercent("0.000"));
-            Rect rect2 = new Rect(position.x + 20f, position.yMax + 20f, 10f, rect.height - position.yMax - 40f);
+            Rect rodSliderRect = new Rect(position.x + 20f, position.yMax + 20f, 10f, rect.height - position.yMax - 40f);
 			
 			// Watching TargetControlRodTo lets Multiplayer sync slider and nudge changes. It must
 			// pair with the WatchEnd below.
@@ -295,10 +295,10 @@ namespace RimatomicsPIDAT
 				MP.Watch(typeof(reactorCore), "TargetControlRodTo", __instance.reactor);
 			}
 
-            TooltipHandler.TipRegion(rect2, "Dragtoincreasefluxlevel".Translate());
+            TooltipHandler.TipRegion(rodSliderRect, "Dragtoincreasefluxlevel".Translate());
 
             float oldval = __instance.reactor.TargetControlRodTo;
-			__instance.reactor.TargetControlRodTo = DubUtils.VerticalSlider(rect2, __instance.reactor.TargetControlRodTo, 1f, 0f, -1f);
+			__instance.reactor.TargetControlRodTo = DubUtils.VerticalSlider(rodSliderRect, __instance.reactor.TargetControlRodTo, 1f, 0f, -1f);
 
 			// DisengageAutoThrottle is patched, so this runs RCDisengageATPrefix.
 			if (__instance.rc.AutoThrottle && oldval != __instance.reactor.TargetControlRodTo) {
@@ -307,10 +307,10 @@ namespace RimatomicsPIDAT
 
 			//RCAT button things
 			Text.Font = GameFont.Small;
-			Rect nudgeRect = rect2;
+			Rect nudgeRect = rodSliderRect;
 			nudgeRect.x -= 20;
 			nudgeRect.height *= 0.6f;
-			nudgeRect = nudgeRect.CenteredOnYIn(rect2);
+			nudgeRect = nudgeRect.CenteredOnYIn(rodSliderRect);
 			Rect autotrotButtonRect = new Rect(0, nudgeRect.y-20, 20, 20).CenteredOnXIn(nudgeRect);
 			autotrotButtonRect.y -= 30;
 			Widgets.DrawMenuSection(autotrotButtonRect);
@@ -328,9 +328,9 @@ namespace RimatomicsPIDAT
 					}
 				}
 			}
-			float num3a = Pulser.PulseBrightness(0.7f, Pulser.PulseBrightness(0.7f));
-			Color colorlolagain = new Color(num3a, num3a, num3a) * Color.yellow;
-			Widgets.DrawBoxSolid(autotrotButtonRect.ContractedBy(4), __instance.rc.AutoThrottle ? colorlolagain : Color.grey);
+			float pulse = Pulser.PulseBrightness(0.7f, Pulser.PulseBrightness(0.7f));
+			Color pulseColor = new Color(pulse, pulse, pulse) * Color.yellow;
+			Widgets.DrawBoxSolid(autotrotButtonRect.ContractedBy(4), __instance.rc.AutoThrottle ? pulseColor : Color.grey);
 			TooltipHandler.TipRegion(autotrotButtonRect, "AutothrotTip".Translate());
 
 			autotrotButtonRect.y -= 20;
@@ -344,7 +344,7 @@ namespace RimatomicsPIDAT
 			Text.Anchor = TextAnchor.LowerCenter;
 			Widgets.Label(nudgeRect, "-");
 			nudgeRect.height -= 40f;
-			nudgeRect = nudgeRect.CenteredOnYIn(rect2);
+			nudgeRect = nudgeRect.CenteredOnYIn(rodSliderRect);
 			oldval = __instance.reactor.nudgeVal;
             __instance.reactor.nudgeVal = DubUtils.VerticalSlider(nudgeRect, __instance.reactor.nudgeVal, 0.0001f, -0.0001f, -1f);
 			if (__instance.rc.AutoThrottle && oldval != __instance.reactor.nudgeVal) {
@@ -365,22 +365,22 @@ namespace RimatomicsPIDAT
 
 			if(isMpActive) MP.WatchEnd();
 
-			float num2 = rect2.height / 10f;
+			float tickSpacing = rodSliderRect.height / 10f;
 			for (int i = 0; i < 10; i++)
 			{
 				// Ticks at 0 and 5 are skipped because the 100% and 50% labels sit there.
 				if (i != 0 && i != 5)
 				{
-					Widgets.DrawLineHorizontal(rect2.xMax + 5f, rect2.y + num2 * i, 6f);
+					Widgets.DrawLineHorizontal(rodSliderRect.xMax + 5f, rodSliderRect.y + tickSpacing * i, 6f);
 				}
 			}
 
 			Text.Anchor = TextAnchor.MiddleLeft;
-			Rect labelPos = new Rect(rect2.xMax + 5f, rect2.y - 10f, 60f, 20f);
+			Rect labelPos = new Rect(rodSliderRect.xMax + 5f, rodSliderRect.y - 10f, 60f, 20f);
 			Widgets.Label(labelPos, "100%");
-			labelPos.y = rect2.y + rect2.height / 2f - 10f;
+			labelPos.y = rodSliderRect.y + rodSliderRect.height / 2f - 10f;
 			Widgets.Label(labelPos, "50%");
-			labelPos.y = rect2.yMax - 10f;
+			labelPos.y = rodSliderRect.yMax - 10f;
 			Widgets.Label(labelPos, "0%");
             
 			// ___sb is the dialog's private field, injected by Harmony. It is refilled on each
